@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace EndurenceVSBInjector.Tests
+{
+    // Each job run end to end: the built program on the SQL Server stand-in's sample data (stubs/SqlServer/sample.sql),
+    // its events read off the queue that the job fills.
+    public class JobTests : IDisposable
+    {
+        // Entity_Class 3 users whose sam_account_name holds "labuser"; sample.sql also has users and a group that it leaves out.
+        private static readonly string[] LabUsers = { "S-1-5-21-1000-1101", "S-1-5-21-1000-1102", "S-1-5-21-1000-1103", "S-1-5-21-1000-1104" };
+        private static readonly string[] ShadowDBPaths = { @"\\filer05\archive\2019", @"\\filer05\share\finance", @"\\filer05\share\hr", @"\\filer05\share\it" };
+        private static readonly Dictionary<long, string[]> SharePathsByFilerId = new Dictionary<long, string[]>
+        {
+            [11] = new[] { @"\\filer11\share\sales", @"\\filer11\share\legal", @"\\filer11\share\ops" },
+            [12] = new[] { @"\\filer12\share\rnd", @"\\filer12\share\qa", @"\\filer12\share\docs" },
+        };
+
+        public JobTests()
+        {
+            Queues.Purge(Queues.Dba);
+        }
+
+        public void Dispose()
+        {
+            Queues.Purge(Queues.Dba);
+        }
+
+        [Fact]
+        public void CifsEventsGoLiveOnThe86Pipeline()
+        {
+            using (new ProgramRun("cifs-live", ("usersSamAcountName_sqlLikeExpression", "labuser")))
+            {
+                var events = Queues.Take(Queues.Dba, 300);
+                var now = DateTimeOffset.Now.ToUnixTimeSeconds();
+
+                Assert.Equal(300, events.Count);
+                foreach (var (headers, universalEvent) in events)
+                {
+                    Assert.Equal(5, universalEvent.SysId);
+                    Assert.Contains(universalEvent.Who, LabUsers);
+                    Assert.Contains(universalEvent.ObjectDisp, ShadowDBPaths);
+                    Assert.InRange(universalEvent.Timestamp, now - 120, now + 5);
+                    Assert.Equal("5", headers["filer_id"]);
+                    Assert.Equal("win", headers["filer_type"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void AdEventsHaveTheUsersAsObjects()
+        {
+            using (new ProgramRun("ad-live", ("eventType", "ad"), ("usersSamAcountName_sqlLikeExpression", "labuser")))
+            {
+                var events = Queues.Take(Queues.Dba, 300);
+
+                Assert.Equal(300, events.Count);
+                foreach (var (headers, universalEvent) in events)
+                {
+                    Assert.Equal(1, universalEvent.SysId);
+                    Assert.Contains(universalEvent.Object, LabUsers);
+                    Assert.Equal("ad", headers["filer_type"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void ExchangeEventsComeFromTheFilersMailboxes()
+        {
+            var mailboxOwners = Enumerable.Range(1, 600).Select(n => "S-1-5-21-5-" + n).ToList();
+            using (new ProgramRun("exchange-live", ("eventType", "exchange")))
+            {
+                var events = Queues.Take(Queues.Dba, 300);
+
+                Assert.Equal(300, events.Count);
+                foreach (var (headers, universalEvent) in events)
+                {
+                    Assert.Equal(5, universalEvent.SysId);
+                    Assert.Contains(universalEvent.Object, mailboxOwners);
+                    Assert.Equal("exchange", headers["filer_type"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void ThePre86PipelinePublishesThroughTheVsbFilter()
+        {
+            using (var run = new ProgramRun("cifs-v7_5", ("DAVersion", "8.5"), ("usersSamAcountName_sqlLikeExpression", "labuser")))
+            {
+                Assert.True(run.WaitForOutput("Messages in Rabbit queue:"), run.Output);
+                var events = Queues.Take(Queues.UniversalEvents, 300);
+
+                Assert.Equal(300, events.Count);
+                foreach (var (headers, universalEvent) in events)
+                {
+                    Assert.Equal(5, universalEvent.SysId);
+                    Assert.Contains(universalEvent.Who, LabUsers);
+                    Assert.Contains(universalEvent.ObjectDisp, ShadowDBPaths);
+                    Assert.Equal("4", headers["access_path_type"]);
+                    Assert.Equal("win", headers["filer_type"]);
+                    Assert.Equal("5", headers["filer_id"]);
+                    Assert.Equal("proxy_local_win_verbose", headers["resource_type"]);
+                }
+            }
+            Queues.Purge(Queues.UniversalEvents);
+        }
+    }
+}
