@@ -43,7 +43,7 @@ namespace EndurenceVSBInjector
             }
             else
             {
-                GetUsersFoldersLists(sqlShadowDbQuantity,sqlShadowDbPrefix, sqlInstanceName, usersSamAcountName_sqlLikeExpression);
+                GetUsersFoldersLists(sqlShadowDbQuantity,sqlShadowDbPrefix, sqlInstanceName, usersSamAcountName_sqlLikeExpression, foldersAccessPathSqlLikeExpression);
             }
 
 
@@ -190,6 +190,7 @@ namespace EndurenceVSBInjector
             // create command and assign the query and connection from the constructor
             SqlCommand cmd = new SqlCommand(sql, cnn);
             cmd.CommandTimeout = 180;
+            mailboxesList = new List<string>();
 
             // Execute command 
             SqlDataReader rdr = cmd.ExecuteReader();
@@ -205,7 +206,7 @@ namespace EndurenceVSBInjector
             }
             rdr.Close();
 
-            mailboxesLists.Add(mailboxesList);
+            mailboxesLists.Insert(0, mailboxesList);   // the DBs are read from the last one down
         }
 
 
@@ -215,6 +216,7 @@ namespace EndurenceVSBInjector
             // create command and assign the query and connection from the constructor
             SqlCommand cmd = new SqlCommand(sql, cnn);
             cmd.CommandTimeout = 180;
+            foldersList = new List<string>();
 
             // Execute command 
             SqlDataReader rdr = cmd.ExecuteReader();
@@ -225,12 +227,11 @@ namespace EndurenceVSBInjector
             }
             rdr.Close();
 
-            foldersLists.Add(foldersList);
+            foldersLists.Insert(0, foldersList);   // the DBs are read from the last one down
         }
-        private void GetUsersFoldersLists(int sqlShadowDBQuantity, string sqlShadowDBPrefix, string sqlInstanceName, string usersSamAcountName_sqlLikeExpression)
+        private void GetUsersFoldersLists(int sqlShadowDBQuantity, string sqlShadowDBPrefix, string sqlInstanceName, string usersSamAcountName_sqlLikeExpression, string foldersAccessPathSqlLikeExpression)
         {
             // Get list of IDs from AD DB
-            var foldersAccessPathSqlLikeExpression = "";
 
             SqlDataReader rdr = null;
             var cnn = SetSqlConnection("VrnsDomainDB", sqlInstanceName);

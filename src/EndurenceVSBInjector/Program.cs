@@ -43,6 +43,7 @@ namespace EndurenceVSBInjector
             }
 
                 Console.ReadLine();
+                Environment.Exit(0);   // the RabbitMQ connections' I/O threads would keep the process alive
             }
         }
     }

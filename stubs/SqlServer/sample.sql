@@ -18,15 +18,16 @@ INSERT INTO VrnsDomainDB.ActiveDirectory_users_and_groups VALUES
     (1, 3, 'labuser01'), (2, 3, 'labuser02'), (3, 3, 'labuser03'), (4, 3, 'labuser04'),
     (5, 3, 'svc_backup'), (6, 3, 'administrator'), (7, 2, 'labusers_group');
 
+-- the archive paths come first, where the program's random pick of a folder reaches them
 CREATE TABLE ShadowDB.SDT_AccessPaths (AccessPath TEXT);
 INSERT INTO ShadowDB.SDT_AccessPaths VALUES
-    ('\\filer05\share\finance'), ('\\filer05\share\hr'), ('\\filer05\share\it'), ('\\filer05\archive\2019');
+    ('\\filer05\archive\2019'), ('\\filer05\share\finance'), ('\\filer05\share\hr'), ('\\filer05\share\it');
 CREATE TABLE ShadowDB1.SDT_AccessPaths (AccessPath TEXT);
 INSERT INTO ShadowDB1.SDT_AccessPaths VALUES
-    ('\\filer11\share\sales'), ('\\filer11\share\legal'), ('\\filer11\share\ops'), ('\\filer11\archive\2020');
+    ('\\filer11\archive\2020'), ('\\filer11\share\sales'), ('\\filer11\share\legal'), ('\\filer11\share\ops');
 CREATE TABLE ShadowDB2.SDT_AccessPaths (AccessPath TEXT);
 INSERT INTO ShadowDB2.SDT_AccessPaths VALUES
-    ('\\filer12\share\rnd'), ('\\filer12\share\qa'), ('\\filer12\share\docs'), ('\\filer12\archive\2021');
+    ('\\filer12\archive\2021'), ('\\filer12\share\rnd'), ('\\filer12\share\qa'), ('\\filer12\share\docs');
 
 -- Exchange mailboxes of each filer: Publisher_v8_6 starts at mailbox indexes 400 and 500
 CREATE TABLE Varonis.EX_MailBox_5 (MailBoxName TEXT, OwnerSID TEXT, LegacyExchangeDN TEXT, MailboxUID TEXT, OwnerDomainNetbiosName TEXT);

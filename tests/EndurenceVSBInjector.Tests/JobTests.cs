@@ -107,5 +107,63 @@ namespace EndurenceVSBInjector.Tests
             }
             Queues.Purge(Queues.UniversalEvents);
         }
+
+        [Fact]
+        public void FillingRetentionBackDatesEventsDayAfterDayThenExits()
+        {
+            var run = new ProgramRun("fill-retention", ("fillRetention", "1"), ("daysToFillRetention", "2"), ("maxEventsPerDay", "300"));
+            using (run)
+            {
+                Assert.True(run.Process.WaitForExit(120000), run.Output);
+            }
+            var times = Queues.Take(Queues.Dba, (int)Queues.Count(Queues.Dba))
+                .Select(e => DateTimeOffset.FromUnixTimeSeconds(e.universalEvent.Timestamp).LocalDateTime).ToList();
+
+            Assert.Equal(0, run.Process.ExitCode);
+            Assert.Contains("Finish events population in retention", run.Output);
+            Assert.All(times, time => Assert.InRange(time.Hour, 6, 15));
+            Assert.Equal(new[] { DateTime.Today.AddDays(-2), DateTime.Today.AddDays(-1) }, times.Select(t => t.Date).Distinct().OrderBy(d => d));
+        }
+
+        [Fact]
+        public void SeveralShadowDBsEachGiveTheirOwnFilteredPaths()
+        {
+            using (new ProgramRun("two-shadow-dbs", ("sqlShadowDBQuantity", "2"), ("foldersAccessPath_sqlLikeExpression", "share")))
+            {
+                var events = Queues.Take(Queues.Dba, 600);
+
+                Assert.Equal(new long[] { 11, 12 }, events.Select(e => (long)e.universalEvent.SysId).Distinct().OrderBy(id => id));
+                foreach (var (headers, universalEvent) in events)
+                {
+                    Assert.Contains(universalEvent.ObjectDisp, SharePathsByFilerId[universalEvent.SysId]);
+                    Assert.Equal(universalEvent.SysId.ToString(), headers["filer_id"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void AFullQueueHoldsBackPublishing()
+        {
+            Queues.Publish(Queues.Dba, 20000);
+            using (var run = new ProgramRun("back-pressure"))
+            {
+                Assert.True(run.WaitForOutput("more than 20k messages in queue, not generating"), run.Output);
+                Thread.Sleep(2000);
+                Assert.Equal(20000u, Queues.Count(Queues.Dba));
+            }
+        }
+
+        [Fact]
+        public void AWrongEventTypeIsReportedAndEndsTheRun()
+        {
+            var run = new ProgramRun("wrong-event-type", ("eventType", "nfs"));
+            using (run)
+            {
+                Assert.True(run.Process.WaitForExit(60000), run.Output);
+            }
+
+            Assert.Contains("Event type doesn't exist, check config file for supported event types!", run.Output);
+            Assert.Equal(0u, Queues.Count(Queues.Dba));
+        }
     }
 }
