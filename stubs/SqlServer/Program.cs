@@ -32,8 +32,8 @@ class TdsSession(NetworkStream stream, SqliteConnection database)
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };   // Latin1_General_CI_AS
     const ushort DoneCount = 0x10, DoneError = 0x02;
 
-    readonly MemoryStream reply = new MemoryStream();
-    BinaryWriter Out => new BinaryWriter(reply, Encoding.Unicode, true);
+    readonly BinaryWriter w = new BinaryWriter(new MemoryStream());
+    MemoryStream reply => (MemoryStream)w.BaseStream;
 
     public void Serve()
     {
@@ -109,12 +109,11 @@ class TdsSession(NetworkStream stream, SqliteConnection database)
     void Prelogin()
     {
         // VERSION (6 bytes at 11) and ENCRYPTION (1 byte at 17): encryption not supported, so LOGIN7 comes in the clear.
-        Out.Write(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 0x0F, 0x00, 0x07, 0xD0, 0, 0, 0x02 });
+        w.Write(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 0x0F, 0x00, 0x07, 0xD0, 0, 0, 0x02 });
     }
 
     void Login()
     {
-        var w = Out;
         const string program = "SQL Server stand-in";
         w.Write((byte)0xAD);                                   // LOGINACK
         w.Write((ushort)(1 + 4 + 1 + program.Length * 2 + 4));
@@ -177,8 +176,7 @@ class TdsSession(NetworkStream stream, SqliteConnection database)
             foreach (var parameter in parameters)
                 command.Parameters.AddWithValue(parameter.Key, (object)parameter.Value ?? DBNull.Value);
             using var reader = command.ExecuteReader();
-            var w = Out;
-            if (reader.FieldCount > 0)
+                if (reader.FieldCount > 0)
             {
                 w.Write((byte)0x81);                           // COLMETADATA
                 w.Write((ushort)reader.FieldCount);
@@ -225,7 +223,6 @@ class TdsSession(NetworkStream stream, SqliteConnection database)
 
     void Error(string text)
     {
-        var w = Out;
         w.Write((byte)0xAA);
         w.Write((ushort)(4 + 1 + 1 + 2 + text.Length * 2 + 1 + 1 + 4));
         w.Write(50000);                                        // number
@@ -239,7 +236,6 @@ class TdsSession(NetworkStream stream, SqliteConnection database)
 
     void Done(ushort status, ulong rows)
     {
-        var w = Out;
         w.Write((byte)0xFD);
         w.Write(status);
         w.Write((ushort)0xC1);
