@@ -210,12 +210,13 @@ namespace EndurenceVSBInjector
         }
 
 
-        private static void SetFoldersLists(string sql, SqlConnection cnn)
+        private static void SetFoldersLists(string sql, SqlConnection cnn, string accessPathSqlLikeExpression)
         {
 
             // create command and assign the query and connection from the constructor
             SqlCommand cmd = new SqlCommand(sql, cnn);
             cmd.CommandTimeout = 180;
+            cmd.Parameters.AddWithValue("@accessPath", accessPathSqlLikeExpression ?? "");
             foldersList = new List<string>();
 
             // Execute command 
@@ -258,7 +259,7 @@ namespace EndurenceVSBInjector
                     cnn.Open();
                     SetFoldersLists("select TOP(100000) [AccessPath] FROM" +
                                     "[" + QuoteName(sqlShadowDBPrefix) + "].[dbo].[SDT_AccessPaths] with(NOLOCK) where AccessPath like" +
-                                    " '%" + foldersAccessPathSqlLikeExpression + "%'", cnn);
+                                    " '%' + @accessPath + '%'", cnn, foldersAccessPathSqlLikeExpression);
                     cnn.Close();
 
                 }
@@ -271,7 +272,7 @@ namespace EndurenceVSBInjector
                         cnn.Open();
                         SetFoldersLists("select TOP(100000) [AccessPath] FROM" +
                                 "[" + QuoteName(sqlShadowDBPrefix + sqlShadowDBQuantity.ToString()) + "].[dbo].[SDT_AccessPaths] with(NOLOCK) where AccessPath like" +
-                                " '%" + foldersAccessPathSqlLikeExpression + "%'", cnn);
+                                " '%' + @accessPath + '%'", cnn, foldersAccessPathSqlLikeExpression);
 
                         cnn.Close();
                         sqlShadowDBQuantity = sqlShadowDBQuantity - 1;

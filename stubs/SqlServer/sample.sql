@@ -27,7 +27,7 @@ INSERT INTO ShadowDB1.SDT_AccessPaths VALUES
     ('\\filer11\archive\2020'), ('\\filer11\share\sales'), ('\\filer11\share\legal'), ('\\filer11\share\ops');
 CREATE TABLE ShadowDB2.SDT_AccessPaths (AccessPath TEXT);
 INSERT INTO ShadowDB2.SDT_AccessPaths VALUES
-    ('\\filer12\archive\2021'), ('\\filer12\share\rnd'), ('\\filer12\share\qa'), ('\\filer12\share\docs');
+    ('\\filer12\archive\2021'), ('\\filer12\share\rnd'), ('\\filer12\share\qa'), ('\\filer12\share\docs'), ('\\filer12\home\o''brien'), ('\\filer12\home\o''neil');
 
 -- Exchange mailboxes of each filer: Publisher_v8_6 starts at mailbox indexes 400 and 500
 CREATE TABLE Varonis.EX_MailBox_5 (MailBoxName TEXT, OwnerSID TEXT, LegacyExchangeDN TEXT, MailboxUID TEXT, OwnerDomainNetbiosName TEXT);

@@ -51,6 +51,19 @@ namespace EndurenceVSBInjector.Tests
         }
 
         [Fact]
+        public void AFolderFilterWithAQuoteFindsThePathsThatHoldIt()
+        {
+            var quotedPaths = new[] { @"\\filer12\home\o'brien", @"\\filer12\home\o'neil" };
+            using (var run = new ProgramRun("quoted-folder-filter", ("sqlShadowDBPrefix", "ShadowDB2"), ("foldersAccessPath_sqlLikeExpression", "o'")))
+            {
+                var events = Queues.Take(Queues.Dba, 300);
+
+                Assert.True(events.Count == 300, run.Output);
+                Assert.All(events, e => Assert.Contains(e.universalEvent.ObjectDisp, quotedPaths));
+            }
+        }
+
+        [Fact]
         public void AdEventsHaveTheUsersAsObjects()
         {
             using (new ProgramRun("ad-live", ("eventType", "ad"), ("usersSamAcountName_sqlLikeExpression", "labuser")))
