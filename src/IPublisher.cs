@@ -6,7 +6,7 @@ namespace EndurenceVSBInjector
     public interface IPublisher<T>
     { 
         int GetQueueSize();
-        List<T> ConstructMessagesEx(int FilerID, int NumberOfMessages, int i, Random random, DateTime eventSelectedDay, List<String> mailboxesLists);
+        List<T> ConstructMessagesEx(int FilerID, int NumberOfMessages, int i, Random random, DateTime eventSelectedDay, List<String> mailboxesList);
 
         List<T> ConstructMessages(int FilerID, int NumberOfMessages,List<string> usersSidsList,  List<string> foldersList, int i, Random random, DateTime eventSelectedDay);
 

@@ -141,9 +141,7 @@ namespace EndurenceVSBInjector
             }
 
             var queueDeclarePassive = this._channel.QueueDeclarePassive("vsb.retention_topic=events_flow_input dst=dba");
-            var byteMessageCount = BitConverter.GetBytes(queueDeclarePassive.MessageCount);
-            var queueSize = BitConverter.ToInt32(byteMessageCount, 0);
-            return queueSize;
+            return (int)queueDeclarePassive.MessageCount;
         }
 
         private void Callback(Exception error)
@@ -172,12 +170,12 @@ namespace EndurenceVSBInjector
 
             return message;
         }
-        public TopicMessage ConstructMessageEX(int filerId,  int i, Random random, DateTime eventSelectedDay, List<String> mailboxesLists)
+        public TopicMessage ConstructMessageEX(int filerId,  int i, Random random, DateTime eventSelectedDay, List<String> mailboxesList)
         {
             
             var message = new TopicMessage(null, null);
             SetMessageHeaderEX(message, filerId);
-            SetMessagePayloadEX(message, filerId, i, random, eventSelectedDay, mailboxesLists);
+            SetMessagePayloadEX(message, filerId, i, random, eventSelectedDay, mailboxesList);
 
             return message;
         }
@@ -187,8 +185,8 @@ namespace EndurenceVSBInjector
             
             if (_fillRetention == 1 )
             {
-                int RetDays     = 360;
-                DateTime eventTime = eventSelectedDay.AddMinutes(RetDays);
+                int dayStartMinutes = 360;
+                DateTime eventTime = eventSelectedDay.AddMinutes(dayStartMinutes);
                 DateTime eventDateTime = eventTime.AddMinutes(random.Next(600));
                 epochDateTime = new DateTimeOffset(eventDateTime);
             }
@@ -197,7 +195,7 @@ namespace EndurenceVSBInjector
                 epochDateTime = new DateTimeOffset(DateTime.Now);
             }
            
-            int     seq_id  = random.Next(1, 200);
+            int     clientIpOctet  = random.Next(1, 200);
 
             if (random.Next(200) == 1)
             {
@@ -214,30 +212,30 @@ namespace EndurenceVSBInjector
             var guid = Guid.NewGuid();
             string shortGuid = guid.ToString().Split('-')[0];
             //Opcode type mapping
-            int tmpCode = 1;
+            int eventCode = 1;
             if(eventNumber  < 1*4280)
             {
-                tmpCode = 16;
+                eventCode = 16;
             }
             if (eventNumber > 1 * 4280 && eventNumber < 8080)
             {
-                tmpCode = 1;
+                eventCode = 1;
             }
             if (eventNumber > 8080 && eventNumber < 12800)
             {
-                tmpCode = 2;
+                eventCode = 2;
             }
             if (eventNumber > 12800 && eventNumber < 17320)
             {
-                tmpCode = 16384;
+                eventCode = 16384;
             }
             if (eventNumber > 17320 && eventNumber < 18700)
             {
-                tmpCode = 128;
+                eventCode = 128;
             }
             if (eventNumber > 18700 && eventNumber < 20000)
             {
-                tmpCode = 4;
+                eventCode = 4;
             }
             var universalEvent = new VrnsUniversalEvent()
 
@@ -247,17 +245,17 @@ namespace EndurenceVSBInjector
                 Timestamp = epochDateTime.ToUnixTimeSeconds(),
                 TenantGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 SeqId = 122,
-                ClientIp = "198.4.0."+seq_id.ToString(),
+                ClientIp = "198.4.0."+clientIpOctet.ToString(),
                 SysGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 Facility = VrnsUniversalEvent.Types.enFacility.FacilityMax,
                 TransactionId = 111,
                 Severity =  VrnsUniversalEvent.Types.enSeverity.SeverityMax,
                 Who = usersSidsList[rUser],
                 ObjectDisp = foldersList[rFolder],
-                Object2Disp = "C:\\Windows\\rename_path_something" + seq_id.ToString(),
+                Object2Disp = "C:\\Windows\\rename_path_something" + clientIpOctet.ToString(),
                 DesiredAccess = 0,
                 CreateMode = 0,
-                Opcode = tmpCode,
+                Opcode = eventCode,
                 WhoGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 ObjectGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 Object2Guid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
@@ -284,8 +282,8 @@ namespace EndurenceVSBInjector
 
             if (_fillRetention == 1)
             {
-                int RetDays = 360;
-                DateTime eventTime = eventSelectedDay.AddMinutes(RetDays);
+                int dayStartMinutes = 360;
+                DateTime eventTime = eventSelectedDay.AddMinutes(dayStartMinutes);
                 DateTime eventDateTime = eventTime.AddMinutes(random.Next(600));
                 epochDateTime = new DateTimeOffset(eventDateTime);
             }
@@ -294,7 +292,7 @@ namespace EndurenceVSBInjector
                 epochDateTime = new DateTimeOffset(DateTime.Now);
             }
             
-            var seq_id = random.Next(1, 200);
+            var clientIpOctet = random.Next(1, 200);
 
             int  ad_event_type       = random.Next(5);
             int     eventCode;
@@ -321,7 +319,7 @@ namespace EndurenceVSBInjector
                 Timestamp = epochDateTime.ToUnixTimeSeconds(),
                 TenantGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 SeqId = 2116346,
-                ClientIp = "::ffff:198.4.0."+seq_id.ToString(),
+                ClientIp = "::ffff:198.4.0."+clientIpOctet.ToString(),
                 ClientHostname = "BL006-DV1",
                 SysGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 Facility = VrnsUniversalEvent.Types.enFacility.FacilityMax,
@@ -365,20 +363,20 @@ namespace EndurenceVSBInjector
             universalEvent.ExtProperties.Add("processingTime", "1555334308");
             universalEvent.ExtProperties.Add("eventHash", "-149185232509751903");
             universalEvent.ExtProperties.Add("messageId", eventNumber.ToString());
-            universalEvent.ExtProperties.Add("client_ip", "::ffff:198.4.0."+seq_id.ToString());
+            universalEvent.ExtProperties.Add("client_ip", "::ffff:198.4.0."+clientIpOctet.ToString());
 
             message.Payload = universalEvent.ToByteArray();
 
         }
         
-        private void SetMessagePayloadEX(TopicMessage message, int filerId, int eventNumber, Random random, DateTime eventSelectedDay, List<String> mailboxesLists)
+        private void SetMessagePayloadEX(TopicMessage message, int filerId, int eventNumber, Random random, DateTime eventSelectedDay, List<String> mailboxesList)
         {
             DateTimeOffset epochDateTime;
 
             if (_fillRetention == 1)
             {
-                int RetDays = 360;
-                DateTime eventTime = eventSelectedDay.AddMinutes(RetDays);
+                int dayStartMinutes = 360;
+                DateTime eventTime = eventSelectedDay.AddMinutes(dayStartMinutes);
                 DateTime eventDateTime = eventTime.AddMinutes(random.Next(600));
                 epochDateTime = new DateTimeOffset(eventDateTime);
             }
@@ -387,36 +385,36 @@ namespace EndurenceVSBInjector
                 epochDateTime = new DateTimeOffset(DateTime.Now);
             } 
 
-            var seq_id = random.Next(1, 200);
+            var clientIpOctet = random.Next(1, 200);
             
-            var       messageLine   = mailboxesLists[rMailboxFrom];
+            var       messageLine   = mailboxesList[rMailboxFrom];
             String[]  items         = messageLine.Split(',');
-            var       message_tenant= items[0];
-            var       mailboxItem   = items[1];
-            var       senderDN      = items[2];
+            var       mailboxName   = items[0];
+            var       ownerSid      = items[1];
+            var       legacyDN      = items[2];
             var       mailboxUid    = items[3];
-            var       tenant        = items[4];
+            var       ownerDomain   = items[4];
 
-            messageLine   = mailboxesLists[rMailboxTo];
+            messageLine   = mailboxesList[rMailboxTo];
             items         = messageLine.Split(',');
-            var recipient_tenant = items[0];
-            var recipient_mailboxItem = items[1];
-            var recipient_senderDN = items[2];
-            var recipient_mailboxUid = items[3];
-            var recipient_tenant2 = items[4];
+            var recipientMailboxName = items[0];
+            var recipientOwnerSid = items[1];
+            var recipientLegacyDN = items[2];
+            var recipientMailboxUid = items[3];
+            var recipientOwnerDomain = items[4];
             
             if (random.Next(20) == 1)
             {
-                int rNdn = random.Next(mailboxesLists.Count - 1);
-                messageLine = mailboxesLists[rNdn];
+                int rSender = random.Next(mailboxesList.Count - 1);
+                messageLine = mailboxesList[rSender];
                 items = messageLine.Split(',');
-                message_tenant = items[0]; mailboxItem = items[1]; senderDN = items[2]; mailboxUid = items[3]; tenant = items[4];
+                mailboxName = items[0]; ownerSid = items[1]; legacyDN = items[2]; mailboxUid = items[3]; ownerDomain = items[4];
             }
             if (random.Next(500) == 1) {
-                int rUdn = random.Next(mailboxesLists.Count - 1);
-                messageLine             = mailboxesLists[rUdn];
+                int rRecipient = random.Next(mailboxesList.Count - 1);
+                messageLine             = mailboxesList[rRecipient];
                 items                   = messageLine.Split(',');
-                recipient_tenant        = items[0]; recipient_mailboxItem = items[1]; recipient_senderDN = items[2]; recipient_mailboxUid = items[3]; recipient_tenant2 = items[4];
+                recipientMailboxName    = items[0]; recipientOwnerSid = items[1]; recipientLegacyDN = items[2]; recipientMailboxUid = items[3]; recipientOwnerDomain = items[4];
                 rExternalEmail_postfix  = random.Next(1, 1000000);
              }
             int eventCode = 2311;
@@ -438,14 +436,14 @@ namespace EndurenceVSBInjector
                 Uuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 Timestamp = epochDateTime.ToUnixTimeSeconds(),
                 TenantGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
-                ObjectDisp = "Mailbox Store\\Administrator@"+ tenant + ".com",
+                ObjectDisp = "Mailbox Store\\Administrator@"+ ownerDomain + ".com",
                 Opcode = eventCode,
                 WhoGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 ObjectGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 Object2Guid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 ObjectContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
                 Object2ContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, Encoding.Unicode),
-                Object = mailboxItem,
+                Object = ownerSid,
                 Protocol = VrnsUniversalEvent.Types.enProtocol.Ews
 
             };
@@ -463,13 +461,13 @@ namespace EndurenceVSBInjector
             universalEvent.ExtProperties.Add("agentId", "1");
             universalEvent.ExtProperties.Add("itemType", "1");
             universalEvent.ExtProperties.Add("messageSentTime", epochDateTime.ToUnixTimeSeconds().ToString());
-            universalEvent.ExtProperties.Add("messageSubject", "message subject update about change in bank policy from date " + seq_id.ToString());
+            universalEvent.ExtProperties.Add("messageSubject", "message subject update about change in bank policy from date " + clientIpOctet.ToString());
             universalEvent.ExtProperties.Add("opMode", "0");
-            universalEvent.ExtProperties.Add("user","DN =\"\";sid="+ mailboxItem);
+            universalEvent.ExtProperties.Add("user","DN =\"\";sid="+ ownerSid);
             universalEvent.ExtProperties.Add("aceUser", "DN=\"\";sid=\"\"");
-            universalEvent.ExtProperties.Add("sender", "DN=\"" + senderDN + "\";email=\"\";role=65536");
+            universalEvent.ExtProperties.Add("sender", "DN=\"" + legacyDN + "\";email=\"\";role=65536");
             universalEvent.ExtProperties.Add("recipient_0", "DN=\"\";email=\"test_email"+ rExternalEmail_postfix.ToString()+"@gmail.com\";role=131072");
-            universalEvent.ExtProperties.Add("mailbox", "DN=\"" + senderDN + "\";sid=\"\"");
+            universalEvent.ExtProperties.Add("mailbox", "DN=\"" + legacyDN + "\";sid=\"\"");
             universalEvent.ExtProperties.Add("sentOnBehalfOf", "DN=\"\";email=\"\";role=1048576");
             universalEvent.ExtProperties.Add("sourceParentDirGlobalCounter", "0");
             universalEvent.ExtProperties.Add("destinationDirGlobalCounter", "0");
@@ -552,13 +550,13 @@ namespace EndurenceVSBInjector
             return messages;
         }
 
-        public List<TopicMessage> ConstructMessagesEx(int FilerID, int NumberOfMessages, int i, Random random, DateTime eventSelectedDay, List<string> mailboxesLists)
+        public List<TopicMessage> ConstructMessagesEx(int FilerID, int NumberOfMessages, int i, Random random, DateTime eventSelectedDay, List<string> mailboxesList)
         {
             var messages = new List<TopicMessage>();
 
             for (int messageNumber = 0; messageNumber < NumberOfMessages; messageNumber++)
             {
-                messages.Add(ConstructMessageEX(FilerID, i, random, eventSelectedDay, mailboxesLists));
+                messages.Add(ConstructMessageEX(FilerID, i, random, eventSelectedDay, mailboxesList));
             }
 
             return messages;

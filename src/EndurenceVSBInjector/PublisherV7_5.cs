@@ -88,11 +88,11 @@ namespace EndurenceVSBInjector
             return message;
         }
 
-        public IMessage ConstructMessageEX(int filerId, int i, Random random, DateTime eventSelectedDay, List<string> mailboxesLists)
+        public IMessage ConstructMessageEX(int filerId, int i, Random random, DateTime eventSelectedDay, List<string> mailboxesList)
         {
             IMessage message = _publisher.ConstructMessage();
             SetMessageHeaderEX(message, filerId);
-            SetMessagePayloadEX(message, filerId, i, random, eventSelectedDay, mailboxesLists);
+            SetMessagePayloadEX(message, filerId, i, random, eventSelectedDay, mailboxesList);
             return message;
         }
 
@@ -103,7 +103,7 @@ namespace EndurenceVSBInjector
             if (_fillRetention == 1)
             {
                 eventSelectedDay = eventSelectedDay.AddMinutes(360);
-                DateTime selectedTime = eventSelectedDay.AddMinutes((double)random.Next(600));
+                DateTime selectedTime = eventSelectedDay.AddMinutes(random.Next(600));
                 timestamp = new DateTimeOffset(selectedTime);
             }
             else
@@ -112,7 +112,7 @@ namespace EndurenceVSBInjector
             }
 
 
-            int IP = random.Next(1, 200);
+            int clientIpOctet = random.Next(1, 200);
             if (random.Next(200) == 1)
             {
                 rUser = random.Next(usersSidsList.Count - 1);
@@ -124,8 +124,8 @@ namespace EndurenceVSBInjector
             }
             if (rFolder >= foldersList.Count)
                 rFolder = 1;
-            Guid temp5 = Guid.NewGuid();
-            string tempS = temp5.ToString().Split('-')[0];
+            Guid guid = Guid.NewGuid();
+            string shortGuid = guid.ToString().Split('-')[0];
 
 
 
@@ -144,40 +144,40 @@ namespace EndurenceVSBInjector
                 opCode = 4;
 
 
-            VrnsUniversalEvent earlyEvent = new VrnsUniversalEvent
+            VrnsUniversalEvent universalEvent = new VrnsUniversalEvent
             {
                 SysId = filerId,
-                Uuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                Uuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 Timestamp = timestamp.ToUnixTimeSeconds(),
-                TenantGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                TenantGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 SeqId = 122,
-                ClientIp = "203.0.113." + IP,
-                SysGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                ClientIp = "203.0.113." + clientIpOctet,
+                SysGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 TransactionId = 111,
                 Who = usersSidsList[rUser],
                 ObjectDisp = foldersList[rFolder],
-                Object2Disp = "D:\\Share\\rename_path_something" + IP,
+                Object2Disp = "D:\\Share\\rename_path_something" + clientIpOctet,
                 DesiredAccess = 0,
                 CreateMode = 0,
                 Opcode = opCode,
-                WhoGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                ObjectGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                Object2Guid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                ObjectContainerGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                Object2ContainerGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode)
+                WhoGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                ObjectGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                Object2Guid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                ObjectContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                Object2ContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode)
             };
 
 
-            earlyEvent.ExtProperties.Add("filtered", "none");
-            earlyEvent.ExtProperties.Add("flags", "0");
-            earlyEvent.ExtProperties.Add("localTime", timestamp.ToUnixTimeSeconds().ToString());
-            earlyEvent.ExtProperties.Add("eventHash", "-6360976920846194982");
-            earlyEvent.ExtProperties.Add("accessPathType", "4");
-            earlyEvent.ExtProperties.Add("filerType", "win");
-            earlyEvent.ExtProperties.Add("resourceType", "proxy_local_win_verbose");
-            earlyEvent.ExtProperties.Add("processingTime", "1555334308");
+            universalEvent.ExtProperties.Add("filtered", "none");
+            universalEvent.ExtProperties.Add("flags", "0");
+            universalEvent.ExtProperties.Add("localTime", timestamp.ToUnixTimeSeconds().ToString());
+            universalEvent.ExtProperties.Add("eventHash", "-6360976920846194982");
+            universalEvent.ExtProperties.Add("accessPathType", "4");
+            universalEvent.ExtProperties.Add("filerType", "win");
+            universalEvent.ExtProperties.Add("resourceType", "proxy_local_win_verbose");
+            universalEvent.ExtProperties.Add("processingTime", "1555334308");
 
-            message.SetPayload(earlyEvent);
+            message.SetPayload(universalEvent);
         }
 
 
@@ -188,7 +188,7 @@ namespace EndurenceVSBInjector
             if (_fillRetention == 1)
             {
                 eventSelectedDay = eventSelectedDay.AddMinutes(360);
-                DateTime selectedTime = eventSelectedDay.AddMinutes((double)random.Next(600));
+                DateTime selectedTime = eventSelectedDay.AddMinutes(random.Next(600));
                 timestamp = new DateTimeOffset(selectedTime);
             }
             else
@@ -197,9 +197,9 @@ namespace EndurenceVSBInjector
             }
 
 
-            int IP = random.Next(1, 200);
-            int temp = random.Next(5);
-            if (temp == 2 || temp == 3)
+            int clientIpOctet = random.Next(1, 200);
+            int ad_event_type = random.Next(5);
+            if (ad_event_type == 2 || ad_event_type == 3)
             {
                 rUser = random.Next(usersSidsList.Count - 1);
             }
@@ -215,72 +215,72 @@ namespace EndurenceVSBInjector
 
 
 
-            Guid temp5 = Guid.NewGuid();
-            string tempS = temp5.ToString().Split('-')[0];
+            Guid guid = Guid.NewGuid();
+            string shortGuid = guid.ToString().Split('-')[0];
 
-            VrnsUniversalEvent earlyEvent = new VrnsUniversalEvent
+            VrnsUniversalEvent universalEvent = new VrnsUniversalEvent
             {
                 SysId = filerId,
-                Uuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                Uuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 Timestamp = timestamp.ToUnixTimeSeconds(),
-                TenantGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                TenantGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 SeqId = 2116346,
-                ClientIp = "::ffff:203.0.113." + IP,
+                ClientIp = "::ffff:203.0.113." + clientIpOctet,
                 ClientHostname = "LAB01-DV1",
-                SysGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                SysGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 Facility = (VrnsUniversalEvent.Types.enFacility)(-1),
                 Severity = (VrnsUniversalEvent.Types.enSeverity)(-1),
                 Opcode = opCode,
-                WhoGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                WhoGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 ObjectContainer = "9;7802312356704288768",
-                ObjectGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                Object2Guid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                ObjectContainerGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                Object2ContainerGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                ObjectGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                Object2Guid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                ObjectContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                Object2ContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 Object = usersSidsList[rUser],
                 Protocol = VrnsUniversalEvent.Types.enProtocol.EnprotocolLdap
             };
-            earlyEvent.ExtProperties.Add("filtered", "none");
-            earlyEvent.ExtProperties.Add("aceType", "0");
-            earlyEvent.ExtProperties.Add("flags", "0");
-            earlyEvent.ExtProperties.Add("aceFlags", "0");
-            earlyEvent.ExtProperties.Add("accessPathType", "1");
-            earlyEvent.ExtProperties.Add("isPropAdded", "0");
-            earlyEvent.ExtProperties.Add("objectClassUID", "");
-            earlyEvent.ExtProperties.Add("propertyName", "");
-            earlyEvent.ExtProperties.Add("newAceMask", "0");
-            earlyEvent.ExtProperties.Add("oldAceMask", "0");
-            earlyEvent.ExtProperties.Add("changedAceMask", "0");
-            earlyEvent.ExtProperties.Add("filerType", "ad");
-            earlyEvent.ExtProperties.Add("newVersion", "LAB01");
-            earlyEvent.ExtProperties.Add("propertyPath", "");
-            earlyEvent.ExtProperties.Add("propertyValue", "0");
-            earlyEvent.ExtProperties.Add("eventID", "4768");
-            earlyEvent.ExtProperties.Add("ticketOptions", "1082195984");
-            earlyEvent.ExtProperties.Add("opMode", "0");
-            earlyEvent.ExtProperties.Add("ticketEncryptionType", "18");
-            earlyEvent.ExtProperties.Add("preAuthenticationType", "2");
-            earlyEvent.ExtProperties.Add("localTime", timestamp.ToUnixTimeSeconds().ToString());
-            earlyEvent.ExtProperties.Add("fsid", "1");
-            earlyEvent.ExtProperties.Add("domainName", "lab01.example");
-            earlyEvent.ExtProperties.Add("dcID", "1");
-            earlyEvent.ExtProperties.Add("resourceType", "ad_eventlog");
-            earlyEvent.ExtProperties.Add("processingTime", "1555334308");
-            earlyEvent.ExtProperties.Add("eventHash", "-149185232509751903");
-            earlyEvent.ExtProperties.Add("messageId", eventNumber.ToString());
-            earlyEvent.ExtProperties.Add("client_ip", "::ffff:203.0.113." + IP);
+            universalEvent.ExtProperties.Add("filtered", "none");
+            universalEvent.ExtProperties.Add("aceType", "0");
+            universalEvent.ExtProperties.Add("flags", "0");
+            universalEvent.ExtProperties.Add("aceFlags", "0");
+            universalEvent.ExtProperties.Add("accessPathType", "1");
+            universalEvent.ExtProperties.Add("isPropAdded", "0");
+            universalEvent.ExtProperties.Add("objectClassUID", "");
+            universalEvent.ExtProperties.Add("propertyName", "");
+            universalEvent.ExtProperties.Add("newAceMask", "0");
+            universalEvent.ExtProperties.Add("oldAceMask", "0");
+            universalEvent.ExtProperties.Add("changedAceMask", "0");
+            universalEvent.ExtProperties.Add("filerType", "ad");
+            universalEvent.ExtProperties.Add("newVersion", "LAB01");
+            universalEvent.ExtProperties.Add("propertyPath", "");
+            universalEvent.ExtProperties.Add("propertyValue", "0");
+            universalEvent.ExtProperties.Add("eventID", "4768");
+            universalEvent.ExtProperties.Add("ticketOptions", "1082195984");
+            universalEvent.ExtProperties.Add("opMode", "0");
+            universalEvent.ExtProperties.Add("ticketEncryptionType", "18");
+            universalEvent.ExtProperties.Add("preAuthenticationType", "2");
+            universalEvent.ExtProperties.Add("localTime", timestamp.ToUnixTimeSeconds().ToString());
+            universalEvent.ExtProperties.Add("fsid", "1");
+            universalEvent.ExtProperties.Add("domainName", "lab01.example");
+            universalEvent.ExtProperties.Add("dcID", "1");
+            universalEvent.ExtProperties.Add("resourceType", "ad_eventlog");
+            universalEvent.ExtProperties.Add("processingTime", "1555334308");
+            universalEvent.ExtProperties.Add("eventHash", "-149185232509751903");
+            universalEvent.ExtProperties.Add("messageId", eventNumber.ToString());
+            universalEvent.ExtProperties.Add("client_ip", "::ffff:203.0.113." + clientIpOctet);
 
-            message.SetPayload(earlyEvent);
+            message.SetPayload(universalEvent);
         }
 
-        private void SetMessagePayloadEX(IMessage message, int filerId, int eventNumber, Random random, DateTime eventSelectedDay, List<string> mailboxesLists)
+        private void SetMessagePayloadEX(IMessage message, int filerId, int eventNumber, Random random, DateTime eventSelectedDay, List<string> mailboxesList)
         {
             DateTimeOffset timestamp;
 
             if (_fillRetention == 1)
             {
                 eventSelectedDay = eventSelectedDay.AddMinutes(360);
-                DateTime selectedTime = eventSelectedDay.AddMinutes((double)random.Next(600));
+                DateTime selectedTime = eventSelectedDay.AddMinutes(random.Next(600));
                 timestamp = new DateTimeOffset(selectedTime);
             }
             else
@@ -289,44 +289,48 @@ namespace EndurenceVSBInjector
             }
 
 
-            int IP = random.Next(1, 200);
+            int clientIpOctet = random.Next(1, 200);
 
 
-            string objectSid = "", displayName = "", legacyDN = "", displayText = "", mailboxTenant = "";
-            var myList = mailboxesLists[rMailboxFrom].Split(',');
-            objectSid = myList[0];
-            displayName = myList[1];
-            legacyDN = myList[2];
-            displayText = myList[3];
-            mailboxTenant = myList[4];
+            string mailboxName = "", ownerSid = "", legacyDN = "", mailboxUid = "", ownerDomain = "";
+            var senderItems = mailboxesList[rMailboxFrom].Split(',');
+            mailboxName = senderItems[0];
+            ownerSid = senderItems[1];
+            legacyDN = senderItems[2];
+            mailboxUid = senderItems[3];
+            ownerDomain = senderItems[4];
 
 
-            string rTemp_DisplayName = "", rTemp_LegacyDN = "";
-            var nextList = mailboxesLists[rMailboxTo].Split(',');
-            string rTemp_ObjectSid = nextList[0];
-            rTemp_DisplayName = nextList[1];
-            rTemp_LegacyDN = nextList[2];
-            string rTemp_Display_text = nextList[3];
-            string rTemp_MailboxTenant = nextList[4];
+            string recipientOwnerSid = "", recipientLegacyDN = "";
+            var recipientItems = mailboxesList[rMailboxTo].Split(',');
+            string recipientMailboxName = recipientItems[0];
+            recipientOwnerSid = recipientItems[1];
+            recipientLegacyDN = recipientItems[2];
+            string recipientMailboxUid = recipientItems[3];
+            string recipientOwnerDomain = recipientItems[4];
 
 
             //occasionally switch to another mailbox
             if (random.Next(20) == 1)
             {
-                int r = random.Next(mailboxesLists.Count - 1);
-                var tempList = mailboxesLists[r].Split(',');
-                objectSid = tempList[0];
-                displayName = tempList[1];
-                legacyDN = tempList[2];
-                displayText = tempList[3];
-                mailboxTenant = tempList[4];
+                int rSender = random.Next(mailboxesList.Count - 1);
+                var otherSenderItems = mailboxesList[rSender].Split(',');
+                mailboxName = otherSenderItems[0];
+                ownerSid = otherSenderItems[1];
+                legacyDN = otherSenderItems[2];
+                mailboxUid = otherSenderItems[3];
+                ownerDomain = otherSenderItems[4];
             }
 
             if (random.Next(500) == 1)
             {
-                int r = random.Next(mailboxesLists.Count - 1);
-                var tempList2 = mailboxesLists[r].Split(',');
-                string tempObjectSid = tempList2[0], tempDisplayName = tempList2[1], tempLegacyDN = tempList2[2], tempDisplayText = tempList2[3], tempMailboxTenant = tempList2[4];
+                int rRecipient = random.Next(mailboxesList.Count - 1);
+                var otherRecipientItems = mailboxesList[rRecipient].Split(',');
+                recipientMailboxName = otherRecipientItems[0];
+                recipientOwnerSid = otherRecipientItems[1];
+                recipientLegacyDN = otherRecipientItems[2];
+                recipientMailboxUid = otherRecipientItems[3];
+                recipientOwnerDomain = otherRecipientItems[4];
 
                 rExternalEmail_postfix = random.Next(1, 1000000);
             }
@@ -345,55 +349,55 @@ namespace EndurenceVSBInjector
                 opCode = 2314;
             if (eventNumber > 18800)
                 opCode = 2312;
-            Guid temp5 = Guid.NewGuid();
-            string tempS = temp5.ToString().Split('-')[0];
+            Guid guid = Guid.NewGuid();
+            string shortGuid = guid.ToString().Split('-')[0];
 
-            VrnsUniversalEvent earlyEvent = new VrnsUniversalEvent
+            VrnsUniversalEvent universalEvent = new VrnsUniversalEvent
             {
                 SysId = filerId,
-                Uuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
+                Uuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
                 Timestamp = timestamp.ToUnixTimeSeconds(),
-                TenantGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                ObjectDisp = "Mailbox Store\\Administrator@" + mailboxTenant + ".com",
+                TenantGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                ObjectDisp = "Mailbox Store\\Administrator@" + ownerDomain + ".com",
                 Opcode = opCode,
-                WhoGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                ObjectGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                Object2Guid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                ObjectContainerGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                Object2ContainerGuid = Google.Protobuf.ByteString.CopyFrom(tempS, System.Text.Encoding.Unicode),
-                Object = displayName,
+                WhoGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                ObjectGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                Object2Guid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                ObjectContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                Object2ContainerGuid = Google.Protobuf.ByteString.CopyFrom(shortGuid, System.Text.Encoding.Unicode),
+                Object = ownerSid,
                 Protocol = VrnsUniversalEvent.Types.enProtocol.EnprotocolExOwa
             };
 
-            earlyEvent.ExtProperties.Add("filtered", "none");
-            earlyEvent.ExtProperties.Add("flags", "0");
-            earlyEvent.ExtProperties.Add("localTime", timestamp.ToUnixTimeSeconds().ToString());
-            earlyEvent.ExtProperties.Add("eventHash", "-6360976920846194982");
-            earlyEvent.ExtProperties.Add("accessPathType", "0");
-            earlyEvent.ExtProperties.Add("filerType", "exchange");
-            earlyEvent.ExtProperties.Add("resourceType", "ExchangePoolEMSMDB");
-            earlyEvent.ExtProperties.Add("processingTime", "1555334308");
-            earlyEvent.ExtProperties.Add("aceMask", "0");
-            earlyEvent.ExtProperties.Add("mailboxUid", displayText);
-            earlyEvent.ExtProperties.Add("clientType", "OWA 2013");
-            earlyEvent.ExtProperties.Add("agentId", "1");
-            earlyEvent.ExtProperties.Add("itemType", "1");
-            earlyEvent.ExtProperties.Add("messageSentTime", timestamp.ToUnixTimeSeconds().ToString());
-            earlyEvent.ExtProperties.Add("messageSubject", "message subject update about change in bank policy from date " + IP);
-            earlyEvent.ExtProperties.Add("opMode", "0");
-            earlyEvent.ExtProperties.Add("user", "DN =\"\";sid=" + displayName);
-            earlyEvent.ExtProperties.Add("aceUser", "DN=\"\";sid=\"\"");
-            earlyEvent.ExtProperties.Add("sender", "DN=\"" + legacyDN + "\";email=\"\";role=65536");
-            earlyEvent.ExtProperties.Add("recipient_0", "DN=\"\";email=\"test_email" + rExternalEmail_postfix + "@gmail.com\";role=131072");
-            earlyEvent.ExtProperties.Add("mailbox", "DN=\"" + legacyDN + "\";sid=\"\"");
-            earlyEvent.ExtProperties.Add("sentOnBehalfOf", "DN=\"\";email=\"\";role=1048576");
-            earlyEvent.ExtProperties.Add("sourceParentDirGlobalCounter", "0");
-            earlyEvent.ExtProperties.Add("destinationDirGlobalCounter", "0");
-            earlyEvent.ExtProperties.Add("dirGlobalCounter", "265");
-            earlyEvent.ExtProperties.Add("internetMessageId", eventNumber.ToString());
-            earlyEvent.ExtProperties.Add("internetMessageIdReference", eventNumber.ToString());
+            universalEvent.ExtProperties.Add("filtered", "none");
+            universalEvent.ExtProperties.Add("flags", "0");
+            universalEvent.ExtProperties.Add("localTime", timestamp.ToUnixTimeSeconds().ToString());
+            universalEvent.ExtProperties.Add("eventHash", "-6360976920846194982");
+            universalEvent.ExtProperties.Add("accessPathType", "0");
+            universalEvent.ExtProperties.Add("filerType", "exchange");
+            universalEvent.ExtProperties.Add("resourceType", "ExchangePoolEMSMDB");
+            universalEvent.ExtProperties.Add("processingTime", "1555334308");
+            universalEvent.ExtProperties.Add("aceMask", "0");
+            universalEvent.ExtProperties.Add("mailboxUid", mailboxUid);
+            universalEvent.ExtProperties.Add("clientType", "OWA 2013");
+            universalEvent.ExtProperties.Add("agentId", "1");
+            universalEvent.ExtProperties.Add("itemType", "1");
+            universalEvent.ExtProperties.Add("messageSentTime", timestamp.ToUnixTimeSeconds().ToString());
+            universalEvent.ExtProperties.Add("messageSubject", "message subject update about change in bank policy from date " + clientIpOctet);
+            universalEvent.ExtProperties.Add("opMode", "0");
+            universalEvent.ExtProperties.Add("user", "DN =\"\";sid=" + ownerSid);
+            universalEvent.ExtProperties.Add("aceUser", "DN=\"\";sid=\"\"");
+            universalEvent.ExtProperties.Add("sender", "DN=\"" + legacyDN + "\";email=\"\";role=65536");
+            universalEvent.ExtProperties.Add("recipient_0", "DN=\"\";email=\"test_email" + rExternalEmail_postfix + "@gmail.com\";role=131072");
+            universalEvent.ExtProperties.Add("mailbox", "DN=\"" + legacyDN + "\";sid=\"\"");
+            universalEvent.ExtProperties.Add("sentOnBehalfOf", "DN=\"\";email=\"\";role=1048576");
+            universalEvent.ExtProperties.Add("sourceParentDirGlobalCounter", "0");
+            universalEvent.ExtProperties.Add("destinationDirGlobalCounter", "0");
+            universalEvent.ExtProperties.Add("dirGlobalCounter", "265");
+            universalEvent.ExtProperties.Add("internetMessageId", eventNumber.ToString());
+            universalEvent.ExtProperties.Add("internetMessageIdReference", eventNumber.ToString());
 
-            message.SetPayload(earlyEvent);
+            message.SetPayload(universalEvent);
         }
 
         private void SetMessageHeader(IMessage message, int filerId)
@@ -464,12 +468,12 @@ namespace EndurenceVSBInjector
             return lMessages;
         }
 
-        public List<IMessage> ConstructMessagesEx(int FilerID, int NumberOfMessages, int i, Random random, DateTime eventSelectedDay, List<string> mailboxesLists)
+        public List<IMessage> ConstructMessagesEx(int FilerID, int NumberOfMessages, int i, Random random, DateTime eventSelectedDay, List<string> mailboxesList)
         {
             List<IMessage> lMessages = new List<IMessage>();
             for (int j = 0; j < NumberOfMessages; j++)
             {
-                lMessages.Add(ConstructMessageEX(FilerID, i, random, eventSelectedDay, mailboxesLists));
+                lMessages.Add(ConstructMessageEX(FilerID, i, random, eventSelectedDay, mailboxesList));
             }
             return lMessages;
         }
