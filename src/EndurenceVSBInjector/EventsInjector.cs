@@ -111,7 +111,7 @@ namespace EndurenceVSBInjector
                         }
                         else
                         {
-                            var shadowDBname = sqlShadowDbPrefix.ToString();
+                            var shadowDBname = sqlShadowDbPrefix;
                             filerID = int.Parse(filerIDs[shadowDBname]);
                         }
 
@@ -130,7 +130,7 @@ namespace EndurenceVSBInjector
 
                     if (fillRetention == 1)
                     {
-                        totalEventsCreated += 30;
+                        totalEventsCreated += batchSize;
                         if (totalEventsCreated > maxEventsPerDay)
                         {
                             updateEventsPopulationDay(ref daysToFillRetention);
@@ -145,18 +145,18 @@ namespace EndurenceVSBInjector
         private static void GetFilersIDs(string sqlInstanceName)
         {
           
-            SqlDataReader rdr1 = null;
+            SqlDataReader rdr = null;
             var cnn = SetSqlConnection("VrnsDomainDB", sqlInstanceName);
             cnn.Open();
 
-            var query = new SqlCommand("select filer_hostname,filer_id from filers", cnn);
-            rdr1 = query.ExecuteReader();
-            while (rdr1.Read())
+            var cmd = new SqlCommand("select filer_hostname,filer_id from filers", cnn);
+            rdr = cmd.ExecuteReader();
+            while (rdr.Read())
             {
-                filerIDs.Add(rdr1.GetValue(0).ToString(),rdr1.GetValue(1).ToString());
+                filerIDs.Add(rdr.GetValue(0).ToString(),rdr.GetValue(1).ToString());
             }
 
-            rdr1.Close();
+            rdr.Close();
             cnn.Close();
         }
 
@@ -236,13 +236,13 @@ namespace EndurenceVSBInjector
 
             SqlDataReader rdr = null;
             var cnn = SetSqlConnection("VrnsDomainDB", sqlInstanceName);
-            string query1 = "select Sid from AD_SidIDs where sidID IN " +
+            string sql = "select Sid from AD_SidIDs where sidID IN " +
                     "(select sidid from ActiveDirectory_users_and_groups where Entity_Class=3 and sam_account_name like" +
                     " '%' + @samAccountName + '%')";
             cnn.Open();
-            var query = new SqlCommand(query1, cnn);
-            query.Parameters.AddWithValue("@samAccountName", usersSamAcountName_sqlLikeExpression ?? "");
-            rdr = query.ExecuteReader();
+            var cmd = new SqlCommand(sql, cnn);
+            cmd.Parameters.AddWithValue("@samAccountName", usersSamAcountName_sqlLikeExpression ?? "");
+            rdr = cmd.ExecuteReader();
             while (rdr.Read())
             {
                 usersSidsList.Add(rdr.GetValue(0).ToString());
